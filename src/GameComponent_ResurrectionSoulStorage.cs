@@ -7,6 +7,7 @@
  * lists, which UnlockRitualCorpse uses to restore the flag.
  */
 using System.Collections.Generic;
+using System.Linq;
 using RimWorld;
 using UnityEngine;
 using Verse;

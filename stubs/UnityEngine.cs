@@ -21,6 +21,7 @@ namespace UnityEngine
         public static float Sin(float v) => (float)Math.Sin(v);
         public static float Cos(float v) => (float)Math.Cos(v);
         public static float Atan(float v) => (float)Math.Atan(v);
+        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static float Pow(float a, float b) => (float)Math.Pow(a, b);
         public static float Round(float v) => (float)Math.Round(v, MidpointRounding.ToEven);
@@ -55,6 +56,8 @@ namespace UnityEngine
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public float magnitude => Mathf.Sqrt(x * x + y * y + z * z);
+        public float sqrMagnitude => x * x + y * y + z * z;
+        public void Normalize() { float m = magnitude; if (m > 1E-05f) { x /= m; y /= m; z /= m; } else { x = y = z = 0f; } }
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -123,6 +126,9 @@ namespace UnityEngine
         public static void Destroy(Object obj) { if (obj != null) obj.destroyed = true; }
     }
 
+    public enum TextureFormat { ARGB32, RGBA32 }
+    public enum TextureWrapMode { Repeat, Clamp }
+
     public class Texture : Object
     {
         public int width, height;
@@ -131,12 +137,19 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public TextureWrapMode wrapMode;
+        private Color[] pixels;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
+        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
+        public Color GetPixel(int x, int y) => pixels[y * width + x];
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     public class RenderTexture : Texture
     {
         public RenderTextureFormat format;
+        public bool useMipMap;
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
         public bool Create() => true;
@@ -145,7 +158,10 @@ namespace UnityEngine
         public void Release() { }
     }
 
-    public class Shader : Object { }
+    public class Shader : Object
+    {
+        public static Shader Find(string name) => new Shader { name = name };
+    }
 
     public class Material : Object
     {
@@ -153,6 +169,7 @@ namespace UnityEngine
         public Color color = Color.white;
         public Shader shader;
         public Material() { }
+        public Material(Shader shader) { this.shader = shader; }
         public Material(Material source) { mainTexture = source.mainTexture; color = source.color; shader = source.shader; }
     }
 

@@ -164,6 +164,8 @@ namespace Verse
         public IntVec3(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
         public static IntVec3 Invalid => new IntVec3(-1000, -1000, -1000);
         public static IntVec3 Zero => new IntVec3(0, 0, 0);
+        public static IntVec3 North => new IntVec3(0, 0, 1);
+        public static IntVec3 South => new IntVec3(0, 0, -1);
         public bool IsValid => y >= 0;
         public static IntVec3 FromPolar(float angle, float distance)
         {
@@ -212,6 +214,11 @@ namespace Verse
         public bool IsHorizontal => rotInt == 1 || rotInt == 3;
         public Rot4 Opposite => new Rot4(rotInt + 2);
         public float AsAngle => rotInt * 90f;
+        public static Rot4 FromAngleFlat(float angle)
+        {
+            angle = ((angle % 360f) + 360f) % 360f;
+            return angle < 45f || angle >= 315f ? North : angle < 135f ? East : angle < 225f ? South : West;
+        }
         public IntVec3 FacingCell => rotInt switch { 0 => new IntVec3(0, 0, 1), 1 => new IntVec3(1, 0, 0), 2 => new IntVec3(0, 0, -1), _ => new IntVec3(-1, 0, 0) };
         public static bool operator ==(Rot4 a, Rot4 b) => a.rotInt == b.rotInt;
         public static bool operator !=(Rot4 a, Rot4 b) => a.rotInt != b.rotInt;
@@ -249,7 +256,12 @@ namespace Verse
 
     public static class Altitudes
     {
-        public static float AltitudeFor(AltitudeLayer layer) => (int)layer * 0.385f;
+        public static float AltitudeFor(this AltitudeLayer layer) => (int)layer * 0.385f;
+    }
+
+    public static class GenMath
+    {
+        public static float InverseParabola(float x) => 4f * x * (1f - x);
     }
 
     public static class GenDate
@@ -288,6 +300,8 @@ namespace Verse
         public static RimWorld.StoryWatcher StoryWatcher => Current.Game?.storyWatcher;
         public static RimWorld.FactionManager FactionManager => Current.Game?.factionManager;
         public static UniqueIDsManager UniqueIDsManager => Current.Game?.uniqueIDsManager;
+        public static Selector Selector => Current.Game?.selector;
+        public static RimWorld.PawnCacheRenderer PawnCacheRenderer { get; } = new RimWorld.PawnCacheRenderer();
     }
 
     public class UniqueIDsManager
