@@ -27,7 +27,8 @@ namespace Verse
         {
             T settings = new T();
             string path = SettingsPath(mod, typeof(T));
-            if (File.Exists(path)) Scribe.LoadFromFile(settings, path);
+            // Settings always load through ExposeData; with no file yet, from an empty block.
+            Scribe.LoadFromXml(settings, File.Exists(path) ? XElement.Load(path) : new XElement("SettingsBlock"));
             return settings;
         }
 
@@ -78,7 +79,7 @@ namespace Verse
                 {
                     Type type = GenTypes.GetTypeInAnyAssembly(node.Attribute("Class")?.Value ?? node.Name.LocalName);
                     Def def = (Def)ObjectFromXml(node, type);
-                    Register(def, DefBaseType(def.GetType()));
+                    Register(def);
                 }
             foreach (Action a in crossRefs) a();
             crossRefs.Clear();
@@ -92,18 +93,11 @@ namespace Verse
                     LanguageDatabase.keyed[node.Name.LocalName] = node.Value.Replace("\\n", "\n");
         }
 
-        public static Type DefBaseType(Type type)
+        /// <summary>A def is listed under its own class and every def class above it.</summary>
+        public static void Register(Def def)
         {
-            while (type.BaseType != typeof(Def) && type.BaseType != null && !type.Namespace.StartsWith("Verse") && !type.Namespace.StartsWith("RimWorld")) type = type.BaseType;
-            while (type.BaseType != typeof(Def) && type.BaseType != null && type.BaseType.GetFields().Length == type.GetFields().Length) type = type.BaseType;
-            return type;
-        }
-
-        public static void Register(Def def, Type defType)
-        {
-            typeof(DefDatabase<>).MakeGenericType(defType).GetMethod("Add").Invoke(null, new object[] { def });
-            Type t = def.GetType();
-            if (t != defType) typeof(DefDatabase<>).MakeGenericType(t).GetMethod("Add").Invoke(null, new object[] { def });
+            for (Type t = def.GetType(); t != typeof(Def); t = t.BaseType)
+                typeof(DefDatabase<>).MakeGenericType(t).GetMethod("Add").Invoke(null, new object[] { def });
         }
 
         private static object ObjectFromXml(XElement node, Type type)
@@ -170,7 +164,7 @@ namespace Verse
 
         private static T Add<T>(T def) where T : Def
         {
-            DirectXmlLoader.Register(def, typeof(T));
+            DirectXmlLoader.Register(def);
             return def;
         }
 
@@ -194,6 +188,19 @@ namespace Verse
             Add(new ThoughtDef { defName = "SleepDisturbed", label = "sleep disturbed", stages = { new ThoughtStage { label = "sleep disturbed", baseMoodEffect = -1f } } });
             Add(new InspirationDef { defName = "Inspired_Creativity", label = "inspired creativity", description = "Inspired to create." });
             Add(new DutyDef { defName = "Idle" });
+            Add(new PsychicRitualRoleDef { defName = "Invoker", label = "invoker", minCount = 1, maxCount = 1 });
+            Add(new PsychicRitualRoleDef { defName = "Chanter", label = "chanter", minCount = 0, maxCount = 6 });
+            foreach (var pair in new Dictionary<string, string>
+            {
+                ["NoPath"] = "no path", ["Reserved"] = "reserved", ["Unknown"] = "unknown", ["ReportSleeping"] = "sleeping.", ["ReportLayingDown"] = "laying down.",
+                ["CorpseLabel"] = "corpse of {0}", ["PrioritizeGeneric"] = "Prioritize {0}", ["PsychicRitualBegin"] = "Begin",
+                ["PsychicRitualCanceled"] = "{0} canceled", ["PsychicRitualNeedsMoreParticipants"] = "{0}: at least {1} needed",
+                ["PsychicRitualExpectedDuration"] = "Expected duration: {0} hours", ["PsychicRitualRequiredOffering"] = "required offering",
+                ["PsychicRitualOfferingsInsufficient"] = "Not enough offering in reach: {0} needed, {1} found",
+                ["PsychicRitualToil_GatherOfferings_JobReport"] = "gathering offerings.",
+                ["PsychicRitualToil_GatherOfferings_OfferingUnavailable"] = "{PAWN_labelShort} cannot gather {1}."
+            })
+                LanguageDatabase.keyed[pair.Key] = pair.Value;
             Add(new JobDef { defName = "TakeCountToInventory", driverClass = typeof(JobDriver_TakeToInventory), reportString = "taking" });
             Add(new JobDef { defName = "HaulToCell", driverClass = typeof(JobDriver_Goto), reportString = "hauling" });
             Add(new JobDef { defName = "LayDown", driverClass = typeof(JobDriver_LayDown), reportString = "laying down" });

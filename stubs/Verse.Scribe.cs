@@ -30,9 +30,10 @@ namespace Verse
         }
 
         /// <summary>Loads a root object from an XML file in the game's three passes: vars, cross references, post-load init.</summary>
-        public static void LoadFromFile(IExposable root, string path)
+        public static void LoadFromFile(IExposable root, string path) => LoadFromXml(root, XElement.Load(path));
+
+        public static void LoadFromXml(IExposable root, XElement doc)
         {
-            XElement doc = XElement.Load(path);
             loaded.Clear();
             referenceables.Clear();
             try
