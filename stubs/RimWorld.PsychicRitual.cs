@@ -352,7 +352,7 @@ namespace Verse.AI.Group
     {
         public virtual void Start(PsychicRitual psychicRitual, PsychicRitualGraph parent) { }
         public virtual void UpdateAllDuties(PsychicRitual psychicRitual, PsychicRitualGraph parent) { }
-        public virtual bool Tick(PsychicRitual psychicRitual, PsychicRitualGraph parent) => false;
+        public virtual bool Tick(PsychicRitual psychicRitual, PsychicRitualGraph parent) => true;
         public virtual void End(PsychicRitual psychicRitual, PsychicRitualGraph parent, bool success) { }
         public virtual void Notify_PawnJobDone(PsychicRitual psychicRitual, PsychicRitualGraph parent, Pawn pawn, Job job, JobCondition condition) { }
         public virtual string GetReport(PsychicRitual psychicRitual, PsychicRitualGraph parent) => null;

@@ -70,7 +70,7 @@ namespace Verse
         public override string ToString() => arg is Thing t ? t.LabelShortCap.ToString() : arg?.ToString() ?? "";
     }
 
-    public struct TaggedString
+    public struct TaggedString : IComparable<TaggedString>, IComparable
     {
         private string rawText;
         public TaggedString(string text) { rawText = text; }
@@ -85,6 +85,8 @@ namespace Verse
         public static TaggedString operator +(string a, TaggedString b) => new TaggedString(a + b.RawText);
         public static TaggedString operator +(TaggedString a, TaggedString b) => new TaggedString(a.RawText + b.RawText);
         public override string ToString() => Resolve();
+        public int CompareTo(TaggedString other) => string.CompareOrdinal(Resolve(), other.Resolve());
+        public int CompareTo(object obj) => obj is TaggedString t ? CompareTo(t) : 1;
     }
 
     /// <summary>Keyed strings loaded from Languages/*/Keyed; a missing key shows raw.</summary>
