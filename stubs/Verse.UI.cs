@@ -297,7 +297,8 @@ namespace LudeonTK
     public static class DebugActionsMenu
     {
         public static List<(DebugActionAttribute attr, MethodInfo method)> AllActions(string category) =>
-            GenTypes.AllTypes.SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            GenTypes.AllTypes.Where(t => t.Assembly.GetReferencedAssemblies().Any(a => a.Name == "Assembly-CSharp"))
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .Select(m => (attr: m.GetCustomAttribute<DebugActionAttribute>(), method: m))
                 .Where(a => a.attr != null && a.attr.category == category && (!a.attr.requiresAnomaly || ModsConfig.AnomalyActive))
                 .ToList();
