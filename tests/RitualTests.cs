@@ -134,6 +134,29 @@ namespace AnomalyResurrectionRitual.Tests
         }
 
         [Fact]
+        public void LoveTiesReconcileOnReturn()
+        {
+            var (invoker, chanters, target) = Setup("Body");
+            Pawn wes = TestWorld.Colonist(10, 20, "Wes");
+            Pawn liv = TestWorld.Colonist(11, 20, "Liv");
+            Pawn lia = TestWorld.Colonist(12, 20, "Lia");
+            Pawn soul = DeadSoul("Soul");
+            soul.relations.AddDirectRelation(PawnRelationDefOf.Spouse, wes);
+            wes.relations.AddDirectRelation(PawnRelationDefOf.Lover, liv);
+            soul.relations.DirectRelations.Add(new DirectPawnRelation(PawnRelationDefOf.Spouse, lia));
+            lia.relations.DirectRelations.Add(new DirectPawnRelation(PawnRelationDefOf.Lover, soul));
+            PsychicRitual ritual = Begin(soul, TestWorld.Map.listerThings.AllThings.OfType<Corpse>().Single(), invoker, chanters, target);
+            TestWorld.Tick(GenDate.TicksPerHour * 2 + 205);
+
+            Assert.True(ritual.succeeded);
+            Assert.Equal(new[] { PawnRelationDefOf.ExSpouse }, wes.relations.DirectRelations.Where(r => r.otherPawn == soul).Select(r => r.def));
+            Assert.Equal(new[] { PawnRelationDefOf.ExSpouse }, soul.relations.DirectRelations.Where(r => r.otherPawn == wes).Select(r => r.def));
+            Assert.Equal(new[] { PawnRelationDefOf.Lover }, lia.relations.DirectRelations.Where(r => r.otherPawn == soul).Select(r => r.def));
+            Assert.Equal(new[] { PawnRelationDefOf.Lover }, soul.relations.DirectRelations.Where(r => r.otherPawn == lia).Select(r => r.def));
+            Assert.True(wes.relations.DirectRelationExists(PawnRelationDefOf.Lover, liv));
+        }
+
+        [Fact]
         public void ShortOfferingCancelsAndKeepsSoul()
         {
             var (invoker, chanters, target) = Setup("Body");

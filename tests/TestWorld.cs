@@ -32,6 +32,7 @@ namespace AnomalyResurrectionRitual.Tests
         {
             if (modLoaded) return;
             modLoaded = true;
+            _ = typeof(AnomalyResurrectionRitualMod).Assembly; // the game has loaded the mod's assembly before its defs
             LoadedModManager.SettingsFolder = Path.Combine(Path.GetTempPath(), "ARR_Tests_" + Guid.NewGuid().ToString("N"));
             LoadedModManager.LoadMod(ModRoot);
             StaticConstructorOnStartupUtility.CallAll();
