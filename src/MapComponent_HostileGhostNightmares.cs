@@ -1615,7 +1615,7 @@ namespace AnomalyResurrectionRitual
                     0.34f,
                     0.018f,
                     0.012f,
-                    Mathf.Clamp01(alpha * HostileNightmareBloodPuddleAlpha * Mathf.Lerp(0.86f, 1f, pulse)));
+                    PooledAlpha(alpha * HostileNightmareBloodPuddleAlpha * Mathf.Lerp(0.86f, 1f, pulse)));
                 var material = MaterialPool.MatFrom(new MaterialRequest(
                     texture,
                     ShaderDatabase.Transparent,
@@ -2034,7 +2034,7 @@ namespace AnomalyResurrectionRitual
                     1f,
                     0.82f,
                     0.2f,
-                    Mathf.Clamp01(alpha * GoldenCubeGlowAlpha * Mathf.Lerp(0.55f, 1f, pulse)));
+                    PooledAlpha(alpha * GoldenCubeGlowAlpha * Mathf.Lerp(0.55f, 1f, pulse)));
                 var drawLoc = center;
                 drawLoc.y -= 0.012f;
                 var material = MaterialPool.MatFrom(
@@ -2464,7 +2464,7 @@ namespace AnomalyResurrectionRitual
                     1f,
                     0.86f,
                     0.42f,
-                    Mathf.Clamp01(alpha * GoodDreamGlowAlpha * Mathf.Lerp(0.65f, 1f, pulse)));
+                    PooledAlpha(alpha * GoodDreamGlowAlpha * Mathf.Lerp(0.65f, 1f, pulse)));
                 var drawLoc = center;
                 drawLoc.y -= 0.008f;
                 var material = MaterialPool.MatFrom(
@@ -2518,7 +2518,7 @@ namespace AnomalyResurrectionRitual
             {
                 var pulse = 0.5f + 0.5f * Mathf.Sin((tick - startTick) * GoodDreamGlowPulseSpeed);
                 var glowSize = drawSize * Mathf.Lerp(1.18f, 1.48f, pulse);
-                var color = new Color(1f, 1f, 1f, Mathf.Clamp01(alpha * RelationshipDreamGlowAlpha * Mathf.Lerp(0.55f, 1f, pulse)));
+                var color = new Color(1f, 1f, 1f, PooledAlpha(alpha * RelationshipDreamGlowAlpha * Mathf.Lerp(0.55f, 1f, pulse)));
                 var drawLoc = center;
                 drawLoc.y -= 0.008f;
                 var material = MaterialPool.MatFrom(
@@ -2541,7 +2541,7 @@ namespace AnomalyResurrectionRitual
             {
                 var pulse = 0.5f + 0.5f * Mathf.Sin((tick - startTick) * GoodDreamGlowPulseSpeed + index * 0.83f);
                 var glowSize = drawSize * Mathf.Lerp(1.2f, 1.55f, pulse);
-                var color = new Color(1f, 1f, 1f, Mathf.Clamp01(alpha * RelationshipDreamGlowAlpha * Mathf.Lerp(0.55f, 1f, pulse)));
+                var color = new Color(1f, 1f, 1f, PooledAlpha(alpha * RelationshipDreamGlowAlpha * Mathf.Lerp(0.55f, 1f, pulse)));
                 var drawLoc = center;
                 drawLoc.y -= 0.008f;
                 var material = MaterialPool.MatFrom(
@@ -2699,6 +2699,15 @@ namespace AnomalyResurrectionRitual
                     cachedBloodPuddleTexture = texture;
                     return cachedBloodPuddleTexture;
                 }
+            }
+
+            /// <summary>
+            /// Clamps an alpha and rounds it to the 256 steps of a colour channel, so a pulsing
+            /// colour draws from a bounded set of pooled materials.
+            /// </summary>
+            private static float PooledAlpha(float alpha)
+            {
+                return Mathf.Round(Mathf.Clamp01(alpha) * 255f) / 255f;
             }
 
             /// <summary>

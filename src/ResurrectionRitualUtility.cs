@@ -296,10 +296,11 @@ namespace AnomalyResurrectionRitual
             PawnRelationDef resurrectedRelation = LoveOrFormerLoveRelationBetween(resurrected, survivor);
             PawnRelationDef survivorRelation = LoveOrFormerLoveRelationBetween(survivor, resurrected);
             PawnRelationDef desiredRelation = survivorRelation;
+            PawnRelationDef activeRelation = IsActiveLoveRelation(resurrectedRelation) ? resurrectedRelation : survivorRelation;
 
-            if (IsActiveLoveRelation(resurrectedRelation) && HasLivingActiveLovePartnerOtherThan(survivor, resurrected))
+            if (IsActiveLoveRelation(activeRelation) && HasLivingActiveLovePartnerOtherThan(survivor, resurrected))
             {
-                desiredRelation = FormerLoveRelationFor(resurrectedRelation);
+                desiredRelation = FormerLoveRelationFor(activeRelation);
             }
             else if (desiredRelation == null && IsActiveLoveRelation(resurrectedRelation))
             {

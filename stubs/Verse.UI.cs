@@ -134,8 +134,16 @@ namespace Verse
 
     public static class MaterialPool
     {
-        public static Material MatFrom(MaterialRequest req) => new Material(req.shader) { mainTexture = req.mainTex, color = req.color };
-        public static Material MatFrom(string texPath, Shader shader, Color color) => new Material(shader) { color = color };
+        /// <summary>One material per texture (or path), shader and colour, kept for the life of the process.</summary>
+        public static readonly Dictionary<(object, string, Color), Material> pool = new Dictionary<(object, string, Color), Material>();
+        public static Material MatFrom(MaterialRequest req) => Pooled(req.mainTex, req.shader, req.color, req.mainTex);
+        public static Material MatFrom(string texPath, Shader shader, Color color) => Pooled(texPath, shader, color, null);
+        private static Material Pooled(object key, Shader shader, Color color, Texture tex)
+        {
+            if (!pool.TryGetValue((key, shader?.name, color), out Material mat))
+                pool[(key, shader?.name, color)] = mat = new Material(shader) { mainTexture = tex, color = color };
+            return mat;
+        }
     }
 
     public static class ShaderDatabase

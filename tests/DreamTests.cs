@@ -64,6 +64,30 @@ namespace AnomalyResurrectionRitual.Tests
         }
 
         [Fact]
+        public void PulsingPuddleAndGlowReuseABoundedSetOfMaterials()
+        {
+            var (sleeper, comp) = SleepingWithGhost(100f, 0f, 0f);
+            try
+            {
+                Assert.True(comp.HasActiveNightmareFor(sleeper));
+                int Pooled(string key) => MaterialPool.pool.Keys.Count(k => (k.Item1 as Texture)?.name == key || k.Item1 as string == key);
+                foreach (string key in new[] { "ARR_HostileNightmareBloodPuddle", "Things/Mote/BrightFlash" })
+                {
+                    if (key == "Things/Mote/BrightFlash")
+                        comp.DebugStartGoldenCubeDream(sleeper);
+                    int before = Pooled(key);
+                    for (int i = 0; i < 2000; i++)
+                    {
+                        TestWorld.Tick(1);
+                        TestWorld.Map.MapUpdate();
+                    }
+                    Assert.InRange(Pooled(key), 1, before + 99);
+                }
+            }
+            finally { Weights(35f, 54f, 10f); AnomalyResurrectionRitualMod.Settings.dreamStartChance = 0.05f; }
+        }
+
+        [Fact]
         public void ZeroWeightKindIsNeverPicked()
         {
             var (sleeper, comp) = SleepingWithGhost(0f, 0f, 100f);
