@@ -136,12 +136,13 @@ namespace Verse
     {
         /// <summary>One material per texture (or path), shader and colour, kept for the life of the process.</summary>
         public static readonly Dictionary<(object, string, Color), Material> pool = new Dictionary<(object, string, Color), Material>();
-        public static Material MatFrom(MaterialRequest req) => Pooled(req.mainTex, req.shader, req.color, req.mainTex);
-        public static Material MatFrom(string texPath, Shader shader, Color color) => Pooled(texPath, shader, color, null);
-        private static Material Pooled(object key, Shader shader, Color color, Texture tex)
+        public static Material MatFrom(MaterialRequest req) => Pooled(req.mainTex, req.shader, req.color);
+        public static Material MatFrom(string texPath, Shader shader, Color color) => Pooled(texPath, shader, color);
+        private static Material Pooled(object texOrPath, Shader shader, Color color)
         {
-            if (!pool.TryGetValue((key, shader?.name, color), out Material mat))
-                pool[(key, shader?.name, color)] = mat = new Material(shader) { mainTexture = tex, color = color };
+            var key = (texOrPath, shader?.name, color);
+            if (!pool.TryGetValue(key, out Material mat))
+                pool[key] = mat = new Material(shader) { mainTexture = texOrPath as Texture, color = color };
             return mat;
         }
     }

@@ -71,10 +71,8 @@ namespace AnomalyResurrectionRitual.Tests
             {
                 Assert.True(comp.HasActiveNightmareFor(sleeper));
                 int Pooled(string key) => MaterialPool.pool.Keys.Count(k => (k.Item1 as Texture)?.name == key || k.Item1 as string == key);
-                foreach (string key in new[] { "ARR_HostileNightmareBloodPuddle", "Things/Mote/BrightFlash" })
+                void DrawsFromBoundedPool(string key)
                 {
-                    if (key == "Things/Mote/BrightFlash")
-                        comp.DebugStartGoldenCubeDream(sleeper);
                     int before = Pooled(key);
                     for (int i = 0; i < 2000; i++)
                     {
@@ -83,6 +81,9 @@ namespace AnomalyResurrectionRitual.Tests
                     }
                     Assert.InRange(Pooled(key), 1, before + 99);
                 }
+                DrawsFromBoundedPool("ARR_HostileNightmareBloodPuddle");
+                comp.DebugStartGoldenCubeDream(sleeper);
+                DrawsFromBoundedPool("Things/Mote/BrightFlash");
             }
             finally { Weights(35f, 54f, 10f); AnomalyResurrectionRitualMod.Settings.dreamStartChance = 0.05f; }
         }
