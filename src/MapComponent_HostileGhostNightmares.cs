@@ -1259,9 +1259,7 @@ namespace AnomalyResurrectionRitual
 
             // The reason key is translated here, so the letter text depends on the active
             // language's keyed strings.
-            var reason = (string)reasonKey.Translate();
-
-            handler.TryStartInspiration(inspirationDef, reason, true);
+            handler.TryStartInspiration(inspirationDef, reasonKey.Translate(), true);
         }
 
         /// <summary>
@@ -1777,7 +1775,7 @@ namespace AnomalyResurrectionRitual
                 var drawLoc = groundPos;
                 // Half the height moves the sprite up the screen along +z, and the altitude rises
                 // with height, so the sprite always draws above its shadow at offset 0.006.
-                drawLoc.z += 0.5f * height;
+                drawLoc.z += DevourerNightmareHeightFactor * height;
                 drawLoc.y = DreamOverlayAltitude(0.026f + height * 0.018f);
 
                 var facing = FacingToward(groundPos, targetPos);
