@@ -1990,7 +1990,7 @@ namespace AnomalyResurrectionRitual
 
                 // Size pulses between 94% and 108% of 0.72; the color alpha is 1.25 times the
                 // dream alpha, so 0.6 at the full 0.48.
-                var pulse = 0.5f + 0.5f * Mathf.Sin((tick - startTick) * FluffyRockAngularSpeed);
+                var pulse = 0.5f + 0.5f * Mathf.Sin((tick - startTick) * 0.055f);
                 var drawSize = GoldenCubeDrawSize * Mathf.Lerp(0.94f, 1.08f, pulse);
                 var color = new Color(1f, 0.94f, 0.58f, Mathf.Clamp01(alpha * 1.25f));
                 var material = MaterialPool.MatFrom(new MaterialRequest(
@@ -2106,7 +2106,7 @@ namespace AnomalyResurrectionRitual
                     // Odd indexes orbit 0.16 further out, and larger animals are pushed out in
                     // proportion to their extra size.
                     var radius = FluffyOrbitRadius + (i % 2) * 0.16f +
-                                 (drawSize - FluffyGhostDrawSize) * GoodDreamGlowAlpha;
+                                 (drawSize - FluffyGhostDrawSize) * 0.22f;
                     var drawLoc = target.DrawPos;
                     drawLoc.x += Mathf.Sin(angle) * radius;
                     drawLoc.z += Mathf.Cos(angle) * radius;
@@ -2573,7 +2573,7 @@ namespace AnomalyResurrectionRitual
                         continue;
 
                     var angle = i * 2.399f + Mathf.Sin((tick - startTick) * RelationshipDreamHeartSwaySpeed + i) * 0.18f;
-                    var radius = drawSize * (0.24f + HostileNightmareBloodManifestChance * Mathf.Sin(i * 1.17f));
+                    var radius = drawSize * (0.24f + 0.2f * Mathf.Sin(i * 1.17f));
                     var drawLoc = center;
                     drawLoc.x += Mathf.Sin(angle) * radius;
                     drawLoc.z += Mathf.Cos(angle) * radius + Mathf.Lerp(-0.04f, 0.18f, cycle);
@@ -2718,7 +2718,7 @@ namespace AnomalyResurrectionRitual
                 if (dreamKind == DreamKind.FluffyDream)
                     return new Color(1f, 1f, 1f, Mathf.Clamp01(alpha));
 
-                return new Color(HostileNightmareBloodPuddleAlpha, HostileNightmareBloodPuddleAlpha, HostileNightmareBloodPuddleAlpha, Mathf.Clamp01(alpha));
+                return new Color(0.56f, 0.56f, 0.56f, Mathf.Clamp01(alpha));
             }
 
             /// <summary>
