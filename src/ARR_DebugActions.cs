@@ -40,9 +40,9 @@ public static class ARR_DebugActions
     }
 
     [DebugAction(Category, "Dream visual: nightmare devourer leap", actionType = DebugActionType.ToolMapForPawns, allowedGameStates = AllowedGameStates.PlayingOnMap)]
-    private static void DreamVisualNightmareCrawling(Pawn pawn)
+    private static void DreamVisualNightmareDevourerLeap(Pawn pawn)
     {
-        DreamComp(pawn)?.DebugStartNightmareCrawling(pawn);
+        DreamComp(pawn)?.DebugStartNightmareDevourerLeap(pawn);
     }
 
     [DebugAction(Category, "Dream visual: good dream", actionType = DebugActionType.ToolMapForPawns, allowedGameStates = AllowedGameStates.PlayingOnMap)]

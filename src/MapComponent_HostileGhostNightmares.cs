@@ -463,7 +463,7 @@ namespace AnomalyResurrectionRitual
         /// Passes NightmareStyle.DevourerLeap, which makes Draw show the leaping devourer instead
         /// of a portrait.
         /// </summary>
-        public void DebugStartNightmareCrawling(Pawn pawn)
+        public void DebugStartNightmareDevourerLeap(Pawn pawn)
         {
             DebugStartHumanDream(pawn, DreamKind.Nightmare, NightmareStyle.DevourerLeap);
         }
@@ -894,14 +894,14 @@ namespace AnomalyResurrectionRitual
         private static bool TryPickGoodDream(GameComponent_ResurrectionSoulStorage storage, Pawn sleeper, List<Pawn> spawnedColonists, out DreamAppearance dreamAppearance)
         {
             var candidates = new List<DreamAppearance>();
-            var friendlyRevivedPawns = storage?.Souls
+            var friendlySouls = storage?.Souls
                 ?.Where(soul => soul?.Resurrectable == true &&
                                 IsFriendlyHumanDreamPawn(soul.Pawn) &&
                                 HasPositiveDreamRelationship(sleeper, soul.Pawn))
                 .ToList();
-            if (!friendlyRevivedPawns.NullOrEmpty())
+            if (!friendlySouls.NullOrEmpty())
             {
-                var ghostPawn = friendlyRevivedPawns.RandomElement().Pawn;
+                var ghostPawn = friendlySouls.RandomElement().Pawn;
                 candidates.Add(new DreamAppearance(
                     new List<Pawn> { ghostPawn },
                     DreamKind.GoodDream));
