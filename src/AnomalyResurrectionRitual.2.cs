@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Linq;
 using HarmonyLib;
 using RimWorld;
@@ -134,8 +133,8 @@ namespace AnomalyResurrectionRitual
         /// The pawn lies awake for 720 ticks, then sleeps for 10000 ticks, which is four in-game
         /// hours at 2500 ticks per hour.
         /// </summary>
-        private const int RestBeforeSleepTicks = 120 * 6;
-        private const int ForcedSleepTicks = 400 * 25;
+        private const int RestBeforeSleepTicks = 720;
+        private const int ForcedSleepTicks = 4 * GenDate.TicksPerHour;
         /// <summary>
         /// With 120 to 150 ticks between motes and the first one due at once, the 720-tick rest
         /// throws about five or six motes.
