@@ -12,7 +12,6 @@
  */
 using System;
 using System.Linq;
-using System.Reflection.Emit;
 using Verse;
 using Verse.AI;
 using Verse.AI.Group;

@@ -61,7 +61,7 @@ public sealed class FloatMenuOptionProvider_GentlyWakeNightmare : FloatMenuOptio
     /// </summary>
     protected override bool RequiresManipulation => true;
 
-    public override System.Collections.Generic.IEnumerable<FloatMenuOption> GetOptionsFor(Pawn clickedPawn, FloatMenuContext context)
+    public override IEnumerable<FloatMenuOption> GetOptionsFor(Pawn clickedPawn, FloatMenuContext context)
     {
         var actor = context.FirstSelectedPawn;
         // A pawn can't wake itself, and pawns without an active nightmare get no option.
@@ -113,7 +113,7 @@ public sealed class JobDriver_GentlyWakeNightmare : JobDriver
         return target != null && pawn.Reserve(target, job, 1, -1, null, errorOnFailed);
     }
 
-    protected override System.Collections.Generic.IEnumerable<Toil> MakeNewToils()
+    protected override IEnumerable<Toil> MakeNewToils()
     {
         // The job ends if the sleeper despawns or is gone while the waker walks over.
         yield return Toils_Goto.GotoThing(TargetIndex.A, PathEndMode.Touch)
